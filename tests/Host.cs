@@ -15,9 +15,9 @@ namespace Tests
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-        public Host([CallerFilePath] string source = "")
+        public Host()
         {
-            string stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", "stubs"));
+            string stubs = Stubs();
             foreach (string folder in new[] { "registry", "inetsrv", "dvweb" })
             {
                 foreach (string file in Directory.GetFiles(Path.Combine(stubs, folder), "*", SearchOption.AllDirectories))
@@ -27,6 +27,11 @@ namespace Tests
                     File.Copy(file, copy);
                 }
             }
+        }
+
+        public static string Stubs([CallerFilePath] string source = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", "stubs"));
         }
 
         public string PathOf(string file)

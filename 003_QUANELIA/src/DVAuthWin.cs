@@ -92,8 +92,10 @@ namespace QUANELIA
             // catch swallows that, so the method returns null.
             myAllGroups = GetAllGroups(DirectoryType);
 
-            foreach (IdentityReference group in irc)
+            // Walked by index, because Mono's IdentityReferenceCollection cannot be enumerated.
+            for (Int32 i = 0; i < irc.Count; i++)
             {
+                IdentityReference group = irc[i];
                 try
                 {
                     if (group.IsValidTargetType(typeof(NTAccount)))

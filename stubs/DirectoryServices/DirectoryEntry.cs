@@ -18,6 +18,7 @@ namespace System.DirectoryServices
     {
         internal readonly string Path;
         private PropertyCollection properties;
+        private DirectoryEntries children;
         private XDocument metabase;
         private XElement node;
 
@@ -48,7 +49,7 @@ namespace System.DirectoryServices
 
         public DirectoryEntries Children
         {
-            get { return new DirectoryEntries(Path); }
+            get { return children ?? (children = new DirectoryEntries(Path)); }
         }
 
         private PropertyCollection Load()
