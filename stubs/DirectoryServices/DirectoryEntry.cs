@@ -39,12 +39,7 @@ namespace System.DirectoryServices
         /// </summary>
         public PropertyCollection Properties
         {
-            get
-            {
-                if (properties == null)
-                    properties = Load();
-                return properties;
-            }
+            get { return properties ?? (properties = Load()); }
         }
 
         public DirectoryEntries Children
