@@ -163,9 +163,14 @@ namespace QUANELIA
                     Domain = new DirectoryEntry("LDAP://" + RootDSE.Properties["defaultNamingContext"][0]);
                     DirectorySearcher Searcher = new DirectorySearcher(Domain);
                     Searcher.Filter = "(&(objectCategory=Group)(objectClass=Group))";
-                    foreach (SearchResult searchResult in Searcher.FindAll())
+                    // The searcher and its results hold directory handles until they are disposed.
+                    using (Searcher)
+                    using (SearchResultCollection searchResults = Searcher.FindAll())
                     {
-                        myGroups.Add((String)searchResult.Properties["Name"][0]);
+                        foreach (SearchResult searchResult in searchResults)
+                        {
+                            myGroups.Add((String)searchResult.Properties["Name"][0]);
+                        }
                     }
                 }
                 catch
@@ -227,9 +232,13 @@ namespace QUANELIA
                     Domain = new DirectoryEntry("LDAP://" + RootDSE.Properties["defaultNamingContext"][0]);
                     DirectorySearcher Searcher = new DirectorySearcher(Domain);
                     Searcher.Filter = "(&(objectCategory=Person)(objectClass=User))";
-                    foreach (SearchResult searchResult in Searcher.FindAll())
+                    using (Searcher)
+                    using (SearchResultCollection searchResults = Searcher.FindAll())
                     {
-                        myUsers.Add((String)searchResult.Properties["Name"][0]);
+                        foreach (SearchResult searchResult in searchResults)
+                        {
+                            myUsers.Add((String)searchResult.Properties["Name"][0]);
+                        }
                     }
                 }
                 catch

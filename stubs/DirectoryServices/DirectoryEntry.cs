@@ -177,7 +177,7 @@ namespace System.DirectoryServices
     /// Finds the entries under the search root whose attributes match every term of Filter, such
     /// as "(&(objectCategory=Group)(objectClass=Group))", case-insensitively and in any value.
     /// </summary>
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry searchRoot;
 
@@ -188,14 +188,30 @@ namespace System.DirectoryServices
 
         public string Filter { get; set; }
 
-        public List<SearchResult> FindAll()
+        public SearchResultCollection FindAll()
         {
             string root = searchRoot.Path.Substring("LDAP://".Length);
             MatchCollection terms = Regex.Matches(Filter, @"\(([^()&|!=]+)=([^()]*)\)");
-            return Ldif.Entries()
+            SearchResultCollection results = new SearchResultCollection();
+            results.AddRange(Ldif.Entries()
                 .Where(e => ((string)e["dn"][0]).EndsWith(root, StringComparison.OrdinalIgnoreCase))
                 .Where(e => terms.Cast<Match>().All(t => e[t.Groups[1].Value].Any(v => string.Equals(v as string, t.Groups[2].Value, StringComparison.OrdinalIgnoreCase))))
-                .Select(e => new SearchResult(e)).ToList();
+                .Select(e => new SearchResult(e)));
+            return results;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The results of FindAll, read whole from the LDIF file, so that Dispose has nothing to release.
+    /// </summary>
+    public class SearchResultCollection : List<SearchResult>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 
