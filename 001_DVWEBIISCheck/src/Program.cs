@@ -16,6 +16,7 @@ namespace DVWEBIISCheck
         {
             AuthMode authmode = AuthMode.MissAll;
             bool be_verbose = false;
+            ServerManager server = null;
 
             try
             {
@@ -43,9 +44,16 @@ namespace DVWEBIISCheck
                     return -1;
                 }
                 // If a value does exist, retrieve it.
-                int regvalAsInt = (int)IISMajorVersion.GetValue("MajorVersion");
-                // Calling .Close() is required to close the base key.
-                IISMajorVersion.Close();
+                int regvalAsInt;
+                try
+                {
+                    regvalAsInt = (int)IISMajorVersion.GetValue("MajorVersion");
+                }
+                finally
+                {
+                    // Calling .Close() is required to close the base key.
+                    IISMajorVersion.Close();
+                }
                 if (be_verbose)
                     Console.WriteLine("IISVersion = " + regvalAsInt.ToString());
                 // IIS older than 7 returns 0 at once, the same code as OK, because the
@@ -54,7 +62,7 @@ namespace DVWEBIISCheck
                     return 0;
 
                 // Version >= 7
-                ServerManager server = new ServerManager();
+                server = new ServerManager();
 
                 Configuration administrationConfiguration = server.GetAdministrationConfiguration();
                 ConfigurationSection moduleProviders = administrationConfiguration.GetSection("moduleProviders");
@@ -123,17 +131,20 @@ namespace DVWEBIISCheck
                     if (be_verbose)
                         Console.WriteLine(e.Message);
                 }
-
-                server.Dispose();
             }
 
             catch (System.Exception x)
             {
                 // An exception here, including a missing MajorVersion value or a failed cast to
-                // int, also skips server.Dispose.
+                // int, skips the rest of the checks; the finally block still disposes the server.
                 if (be_verbose)
                     Console.WriteLine("ERROR: " + x.Message);
                 return -1;
+            }
+            finally
+            {
+                if (server != null)
+                    server.Dispose();
             }
             // Exit codes: -1 means IIS is not installed or the check failed, 0 means OK or IIS
             // older than 7, 1 means Windows sign-in is missing, 2 means anonymous sign-in is
