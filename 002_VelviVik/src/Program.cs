@@ -18,6 +18,7 @@ namespace VelviVik
             bool verbose = false;
             string mode = null;
             int index = 0;
+            ServerManager sm = null;
 
             try
             {
@@ -71,15 +72,22 @@ namespace VelviVik
 
                 // The cast assumes MajorVersion is stored as a DWORD; any other type throws and is
                 // reported as an error.
-                int IISVersion = (int)oRKey.GetValue("MajorVersion");
-                if (verbose)
-                    Console.WriteLine("IISVersion = " + IISVersion.ToString());
-                oRKey.Close();
+                int IISVersion;
+                try
+                {
+                    IISVersion = (int)oRKey.GetValue("MajorVersion");
+                    if (verbose)
+                        Console.WriteLine("IISVersion = " + IISVersion.ToString());
+                }
+                finally
+                {
+                    oRKey.Close();
+                }
 
                 // IIS7 or later
                 if (IISVersion >= 7)
                 {
-                    ServerManager sm = new ServerManager();
+                    sm = new ServerManager();
                     Configuration config = sm.GetApplicationHostConfiguration();
 
                     // Get configPaths
@@ -261,6 +269,11 @@ namespace VelviVik
                     Console.WriteLine("ERROR: " + ex.Message);
                 return -1;
             }
+            finally
+            {
+                if (sm != null)
+                    sm.Dispose();
+            }
 
             return 0;
         }
@@ -287,20 +300,27 @@ namespace VelviVik
             FileAttributes attr = File.GetAttributes(filename);
             File.SetAttributes(filename, FileAttributes.Normal);
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.ReadWrite);
-            XmlDocument doc = new XmlDocument();
-            doc.Load(fs);
-            XmlNode authentification = doc.SelectSingleNode("descendant::authentication");
-            // Throws if web.config has no authentication element or it lacks a mode attribute; the
-            // exception is caught in Main and turns into exit code -1.
-            authentification.Attributes["mode"].Value = ((mode == "w") ? "Windows" : "Forms");
-            // Load left the stream at the end, so rewind before saving over the same file.
-            fs.Seek(0, SeekOrigin.Begin);
-            doc.Save(fs);
-            // Saving can write fewer bytes than the file held before; truncating at the current
-            // write position drops the leftover tail of the old content.
-            fs.SetLength(fs.Seek(0, SeekOrigin.Current));
-            fs.Close();
-            File.SetAttributes(filename, attr);
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(fs);
+                XmlNode authentification = doc.SelectSingleNode("descendant::authentication");
+                // Throws if web.config has no authentication element or it lacks a mode attribute; the
+                // exception is caught in Main and turns into exit code -1.
+                authentification.Attributes["mode"].Value = ((mode == "w") ? "Windows" : "Forms");
+                // Load left the stream at the end, so rewind before saving over the same file.
+                fs.Seek(0, SeekOrigin.Begin);
+                doc.Save(fs);
+                // Saving can write fewer bytes than the file held before; truncating at the current
+                // write position drops the leftover tail of the old content.
+                fs.SetLength(fs.Seek(0, SeekOrigin.Current));
+            }
+            finally
+            {
+                // Also when the XML throws, so that a read-only web.config is left read-only.
+                fs.Close();
+                File.SetAttributes(filename, attr);
+            }
         }
     }
 }
