@@ -32,10 +32,10 @@ namespace DVWEBIISCheck
 
                 // Determine the installed version of IIS
                 // Search the registry for the IIS installation and get the MajorVersion value.
-                RegistryKey IISMajorVersion =
+                RegistryKey inetStpKey =
                     Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp");
                 // If the combination of keys and values described above is not present, IIS is not installed.
-                if (IISMajorVersion == null)
+                if (inetStpKey == null)
                 {
                     if (be_verbose)
                         Console.WriteLine("IIS is not installed.");
@@ -47,12 +47,12 @@ namespace DVWEBIISCheck
                 int regvalAsInt;
                 try
                 {
-                    regvalAsInt = (int)IISMajorVersion.GetValue("MajorVersion");
+                    regvalAsInt = (int)inetStpKey.GetValue("MajorVersion");
                 }
                 finally
                 {
                     // Calling .Close() is required to close the base key.
-                    IISMajorVersion.Close();
+                    inetStpKey.Close();
                 }
                 if (be_verbose)
                     Console.WriteLine("IISVersion = " + regvalAsInt.ToString());
@@ -85,13 +85,13 @@ namespace DVWEBIISCheck
                 }
 
                 // server.GetApplicationHostConfiguration() requires Administrator privileges
-                Configuration administrationConfigurationServer = server.GetApplicationHostConfiguration();
+                Configuration applicationHostConfiguration = server.GetApplicationHostConfiguration();
 
                 //    appcmd list config default -section:system.webServer/security/authentication/anonymousAuthentication
                 ConfigurationSection anonymousAuthenticationSection = null;
                 try
                 {
-                    anonymousAuthenticationSection = administrationConfigurationServer.GetSection("system.webServer/security/authentication/anonymousAuthentication");
+                    anonymousAuthenticationSection = applicationHostConfiguration.GetSection("system.webServer/security/authentication/anonymousAuthentication");
                     // Runs only if GetSection did not throw, so a section that can be read counts
                     // as set up even if it is disabled; 3 ^ 2 leaves 1 (MissWindows).
                     authmode ^= AuthMode.MissAnonymous;
@@ -110,7 +110,7 @@ namespace DVWEBIISCheck
                 ConfigurationElement windowsAuthenticationTypeProviders;
                 try
                 {
-                    windowsAuthenticationTypeSection = administrationConfigurationServer.GetSection("system.webServer/security/authentication/windowsAuthentication");
+                    windowsAuthenticationTypeSection = applicationHostConfiguration.GetSection("system.webServer/security/authentication/windowsAuthentication");
                     windowsAuthenticationTypeProviders = windowsAuthenticationTypeSection.ChildElements["providers"];
                     // Windows sign-in counts as set up only when at least one provider is listed;
                     // an empty providers collection keeps the MissWindows bit.
