@@ -205,28 +205,28 @@ namespace VelviVik
                         }
                         else if (propertyName == "ScriptMaps")
                         {
-                            string s1 = null;
+                            string aspxHandler = null;
                             for (int i = 0; i < oDirEntry.Properties[propertyName].Count; i++)
                             {
-                                // Entries without a comma give a one-element array, so v[1] is
+                                // Entries without a comma give a one-element array, so fields[1] is
                                 // only read for .aspx entries.
-                                string[] v = ((string)oDirEntry.Properties[propertyName][i]).Split(new char[] { ',' });
-                                if (v[0] == ".aspx")
+                                string[] fields = ((string)oDirEntry.Properties[propertyName][i]).Split(new char[] { ',' });
+                                if (fields[0] == ".aspx")
                                 {
-                                    s1 = v[1];
+                                    aspxHandler = fields[1];
                                 }
-                                else if (mimetypes[v[0]] != null)
+                                else if (mimetypes[fields[0]] != null)
                                 {
                                     // Remember the index of an existing mapping for this extension
                                     // so it is overwritten in place instead of added a second
                                     // time.
-                                    mimetypes[v[0]] = i.ToString();
+                                    mimetypes[fields[0]] = i.ToString();
                                 }
                             }
 
                             // Without the .aspx handler path the new mappings cannot be built, so
                             // the tool stops before committing anything.
-                            if (s1 == null)
+                            if (aspxHandler == null)
                             {
                                 if (verbose)
                                     Console.WriteLine("Cannot find .aspx in ScriptMaps.");
@@ -234,21 +234,21 @@ namespace VelviVik
                             }
 
                             // Mise à jour de Script Maps mimmetypes
-                            foreach (string s in mimetypes)
+                            foreach (string extension in mimetypes)
                             {
                                 // Each entry is "extension,handler path,flags", reusing the
-                                // handler found on the .aspx mapping, e.g. ".pdf," + s1 + ",1".
-                                string s2 = s + "," + s1 + ",1";
+                                // handler found on the .aspx mapping, e.g. ".pdf," + aspxHandler + ",1".
+                                string scriptMap = extension + "," + aspxHandler + ",1";
                                 // An empty value means the extension had no mapping yet and is
                                 // appended; otherwise the stored index points at the entry to
                                 // replace.
-                                if (mimetypes[s] == string.Empty)
+                                if (mimetypes[extension] == string.Empty)
                                 {
-                                    oDirEntry.Properties[propertyName].Add(s2);
+                                    oDirEntry.Properties[propertyName].Add(scriptMap);
                                 }
                                 else
                                 {
-                                    oDirEntry.Properties[propertyName][int.Parse(mimetypes[s])] = s2;
+                                    oDirEntry.Properties[propertyName][int.Parse(mimetypes[extension])] = scriptMap;
                                 }
                             }
                             // Leaving the loop here means any property listed after ScriptMaps is
